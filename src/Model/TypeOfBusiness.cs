@@ -1,0 +1,13 @@
+namespace FenvoLio.Core.Model
+{
+    /// <summary>
+    /// Activ is an int flag rather than a bool.
+    /// </summary>
+    public class TypeOfBusiness
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Banner { get; set; }
+        public int Activ { get; set; }
+    }
+}
