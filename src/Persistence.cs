@@ -86,13 +86,13 @@ namespace FenvoLio.Core
             try
             {
                 // CodeBase is a file URI, so it is passed through Uri to get a local path.
-                System.Uri executingPath = new System.Uri(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase));
-                string executingPathString = executingPath.LocalPath;
+                System.Uri executingPath = new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string executingPathString = System.IO.Path.GetDirectoryName(executingPath.LocalPath);
                 // This reads the settings of FenvoLio.App.exe in the folder of this assembly, not
                 // the configuration of the calling process. The connection strings read through
                 // ConfigurationManager.ConnectionStrings elsewhere come from the running process
                 // instead.
-                System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(executingPathString + @"\FenvoLio.App.exe");
+                System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(System.IO.Path.Combine(executingPathString, "FenvoLio.App.exe"));
                 if (config.AppSettings.Settings.AllKeys.Contains(key))
                 {
                     return config.AppSettings.Settings[key].Value.ToString();
