@@ -1083,7 +1083,7 @@ namespace FenvoLio.Core
             string fileName = Path.GetFileName(audio.FileName);
             // The order matters: a file name present in both Jingles and Spots is updated only in
             // Jingles.
-            string[] tabelas = { "Jingles", "RMS", "Spots", "MusicTracks" };
+            string[] tabelas = { "Jingles", "RMS", "Spots", "MusicTracks", "VoiceInserts" };
             logger.Info("Updating file {0}", audio.FileName);
             using (SqlConnection c = new SqlConnection(connectionString))
             {

@@ -19,6 +19,9 @@ namespace FenvoLio.Core.Tests
 
         private static TdsServer Start()
         {
+            // The credentials that the NTLM mechanism signs in with to the stand-in (Trusted_Connection).
+            if (Environment.GetEnvironmentVariable("NTLM_USER_FILE") == null)
+                Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ntlm-user"));
             string dataSource = new SqlConnectionStringBuilder(ConnectionString).DataSource;
             var started = new TdsServer(Convert.ToInt32(dataSource.Split(',')[1]), Path.Combine(Path.GetTempPath(), "fenvolio-tests", "data"));
             started.Start();

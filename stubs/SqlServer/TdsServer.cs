@@ -4,7 +4,9 @@
 // PRELOGIN (no encryption), LOGIN7 (any SQL login; the login's database picks the file), SQL
 // batches, RPC sp_executesql with NVARCHAR parameters and transaction manager requests, and it
 // answers with COLMETADATA/ROW/DONE (INT for integers, NVARCHAR for the rest) and ERROR tokens.
-// It translates only the T-SQL this project sends that SQLite lacks.
+// It translates only the T-SQL this project sends that SQLite lacks, and answers sys.databases
+// from the data folder. Integrated-security logins get a sign-in stand-in: an NTLM challenge,
+// then the client's answer is taken without checking.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -75,6 +77,14 @@ namespace SqlServerStandIn
                         command.ExecuteNonQuery();
                 }
             }
+        }
+
+        /// <summary>
+        /// master, then the data folder's databases by name.
+        /// </summary>
+        public string[] Databases()
+        {
+            return new[] { "master" }.Concat(Directory.GetFiles(dataFolder, "*.sqlite").Select(Path.GetFileNameWithoutExtension).OrderBy(n => n)).ToArray();
         }
 
         internal SqliteConnection Open(string name)
@@ -243,6 +253,23 @@ namespace SqlServerStandIn
                 Done(output, 0xFD, 0x0002, 0, 0);
                 return false;
             }
+            reader.BaseStream.Position = 78;
+            int sspiOffset = reader.ReadUInt16(), sspiLength = reader.ReadUInt16();
+            if (sspiLength > 0)
+            {
+                // Integrated security: a sign-in stand-in. It answers the client's NTLM negotiate
+                // with a challenge and takes the client's answer (packet 0x11) without checking it.
+                reader.BaseStream.Position = sspiOffset;
+                byte[] challenge = SspiChallenge(reader.ReadBytes(sspiLength));
+                var token = new BinaryWriter(new MemoryStream());
+                token.Write((byte)0xED);
+                token.Write((ushort)challenge.Length);
+                token.Write(challenge);
+                Send(token);
+                byte type;
+                if (Receive(out type) == null)
+                    throw new IOException("The client closed the connection during sign-in.");
+            }
             database = server.Open(name);
             EnvChange(output, 1, Varchar(name), Varchar("master"));
             EnvChange(output, 7, Varbyte(Collation), Varbyte(new byte[0]));
@@ -255,6 +282,57 @@ namespace SqlServerStandIn
             output.Write(new byte[] { 16, 0, 0x10, 0 });
             Done(output, 0xFD, 0, 0, 0);
             return true;
+        }
+
+        /// <summary>
+        /// An NTLM challenge for the client's NTLM negotiate message, inside a SPNEGO response when
+        /// the client wrapped its message in SPNEGO. The flags are those the client asked for, less
+        /// the OEM and LM ones, with the target info.
+        /// </summary>
+        private static byte[] SspiChallenge(byte[] negotiate)
+        {
+            byte[] signature = Encoding.ASCII.GetBytes("NTLMSSP\0");
+            int at = Enumerable.Range(0, Math.Max(0, negotiate.Length - 16)).FirstOrDefault(i => negotiate.Skip(i).Take(8).SequenceEqual(signature));
+            uint flags = (BitConverter.ToUInt32(negotiate, at + 12) & ~0x3082u) | 0x810000u;
+            byte[] target = Encoding.Unicode.GetBytes("FENVOLIO");
+            byte[] computer = Encoding.Unicode.GetBytes("STANDIN");
+            var ntlm = new BinaryWriter(new MemoryStream());
+            ntlm.Write(signature);
+            ntlm.Write(2);
+            ntlm.Write((ushort)target.Length);
+            ntlm.Write((ushort)target.Length);
+            ntlm.Write(56);
+            ntlm.Write(flags);
+            var random = new byte[8];
+            new Random().NextBytes(random);
+            ntlm.Write(random);
+            ntlm.Write(0L);
+            int infoLength = 4 + target.Length + 4 + computer.Length + 4;
+            ntlm.Write((ushort)infoLength);
+            ntlm.Write((ushort)infoLength);
+            ntlm.Write(56 + target.Length);
+            ntlm.Write(new byte[] { 10, 0, 0x61, 0x4A, 0, 0, 0, 15 });
+            ntlm.Write(target);
+            ntlm.Write((ushort)2);
+            ntlm.Write((ushort)target.Length);
+            ntlm.Write(target);
+            ntlm.Write((ushort)1);
+            ntlm.Write((ushort)computer.Length);
+            ntlm.Write(computer);
+            ntlm.Write(0);
+            byte[] message = ((MemoryStream)ntlm.BaseStream).ToArray();
+            if (at == 0)
+                return message;
+            byte[] ntlmOid = { 0x06, 0x0A, 0x2B, 0x06, 0x01, 0x04, 0x01, 0x82, 0x37, 0x02, 0x02, 0x0A };
+            return Der(0xA1, Der(0x30, Der(0xA0, new byte[] { 0x0A, 0x01, 0x01 }).Concat(Der(0xA1, ntlmOid)).Concat(Der(0xA2, Der(0x04, message))).ToArray()));
+        }
+
+        private static byte[] Der(byte tag, byte[] content)
+        {
+            byte[] length = content.Length < 0x80 ? new[] { (byte)content.Length }
+                : content.Length < 0x100 ? new byte[] { 0x81, (byte)content.Length }
+                : new byte[] { 0x82, (byte)(content.Length >> 8), (byte)content.Length };
+            return new[] { tag }.Concat(length).Concat(content).ToArray();
         }
 
         /// <summary>
@@ -334,6 +412,11 @@ namespace SqlServerStandIn
             byte done = rpc ? (byte)0xFF : (byte)0xFD;
             try
             {
+                if (Regex.IsMatch(sql, @"\bsys\.databases\b", RegexOptions.IgnoreCase))
+                {
+                    sql = Regex.Replace(sql, @"\bsys\.databases\b", "temp.sys_databases", RegexOptions.IgnoreCase);
+                    ListDatabases();
+                }
                 using (var command = new SqliteCommand(TdsServer.Translate(sql), database))
                 {
                     foreach (var parameter in parameters)
@@ -368,6 +451,25 @@ namespace SqlServerStandIn
             {
                 Error(output, 50000, 16, e.Message);
                 Done(output, rpc ? (byte)0xFE : (byte)0xFD, 0x0002, 0, 0);
+            }
+        }
+
+        /// <summary>
+        /// sys.databases (database_id, name) as a temporary table of the data folder's databases.
+        /// </summary>
+        private void ListDatabases()
+        {
+            using (var command = new SqliteCommand("CREATE TEMP TABLE IF NOT EXISTS sys_databases (database_id INTEGER, name TEXT COLLATE NOCASE); DELETE FROM temp.sys_databases;", database))
+                command.ExecuteNonQuery();
+            string[] names = server.Databases();
+            for (int i = 0; i < names.Length; i++)
+            {
+                using (var command = new SqliteCommand("INSERT INTO temp.sys_databases VALUES (@id, @name)", database))
+                {
+                    command.Parameters.AddWithValue("@id", i + 1);
+                    command.Parameters.AddWithValue("@name", names[i]);
+                    command.ExecuteNonQuery();
+                }
             }
         }
 
