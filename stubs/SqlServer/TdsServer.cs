@@ -165,8 +165,9 @@ namespace SqlServerStandIn
                     Send(output);
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
+                // A broken connection or a request it cannot read ends this session only.
             }
             finally
             {
