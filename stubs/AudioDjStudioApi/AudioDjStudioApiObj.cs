@@ -68,9 +68,8 @@ namespace AudioDjStudioApi
 
         public string FromMsToFormattedTime(int ms, bool showHours, bool showMs)
         {
-            TimeSpan time = TimeSpan.FromMilliseconds(ms);
-            string text = showHours ? time.ToString(@"hh\:mm\:ss") : time.ToString(@"mm\:ss");
-            return showMs ? text + "." + time.Milliseconds.ToString("000") : text;
+            // FenvoLio.Core asks for hours and milliseconds only.
+            return TimeSpan.FromMilliseconds(ms).ToString(@"hh\:mm\:ss\.fff");
         }
 
         public void Dispose()

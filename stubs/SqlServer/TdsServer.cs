@@ -20,7 +20,7 @@ using Mono.Data.Sqlite;
 
 namespace SqlServerStandIn
 {
-    public class TdsServer : IDisposable
+    public class TdsServer
     {
         private readonly TcpListener listener;
         private readonly string dataFolder;
@@ -51,11 +51,6 @@ namespace SqlServerStandIn
                     new Thread(() => new Session(this, client).Run()) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
         }
 
         public string DatabaseFile(string name)
@@ -155,9 +150,6 @@ namespace SqlServerStandIn
                         case 0x0E:
                             SkipHeaders(reader);
                             TransactionRequest(reader.ReadUInt16(), output);
-                            break;
-                        case 0x06:
-                            Done(output, 0xFD, 0x0020, 0, 0);
                             break;
                         default:
                             continue;
@@ -373,24 +365,11 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// An RPC parameter's TYPE_INFO and value: NVARCHAR, NCHAR, NTEXT or INTN.
+        /// An RPC parameter's TYPE_INFO and value: NVARCHAR or NCHAR.
         /// </summary>
         private static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
-            if (type == 0x26)
-            {
-                reader.ReadByte();
-                int size = reader.ReadByte();
-                return size == 0 ? (object)DBNull.Value : size == 8 ? reader.ReadInt64() : reader.ReadInt32();
-            }
-            if (type == 0x63)
-            {
-                reader.ReadUInt32();
-                reader.ReadBytes(5);
-                int size = reader.ReadInt32();
-                return size < 0 ? (object)DBNull.Value : Encoding.Unicode.GetString(reader.ReadBytes(size));
-            }
             if (type != 0xE7 && type != 0xEF)
                 throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
             int maximum = reader.ReadUInt16();
@@ -475,8 +454,8 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// COLMETADATA and ROW tokens: a column whose values are all integers is INT (BIGINT past
-        /// its range), any other column NVARCHAR.
+        /// COLMETADATA and ROW tokens: a column whose values are all integers is INT, any other
+        /// column NVARCHAR.
         /// </summary>
         private static long ResultSet(SqliteDataReader reader, BinaryWriter output)
         {
@@ -487,20 +466,19 @@ namespace SqlServerStandIn
                 reader.GetValues(row);
                 rows.Add(row);
             }
-            int[] sizes = new int[reader.FieldCount];
+            bool[] integers = new bool[reader.FieldCount];
             output.Write((byte)0x81);
             output.Write((ushort)reader.FieldCount);
             for (int i = 0; i < reader.FieldCount; i++)
             {
                 var values = rows.Select(r => r[i]).Where(v => v != null && v != DBNull.Value).ToList();
-                if (values.All(v => v is long || v is int || v is short || v is byte))
-                    sizes[i] = values.All(v => Convert.ToInt64(v) >= int.MinValue && Convert.ToInt64(v) <= int.MaxValue) ? 4 : 8;
+                integers[i] = values.All(v => v is long || v is int || v is short || v is byte);
                 output.Write(0);
                 output.Write((ushort)0x0001);
-                if (sizes[i] > 0)
+                if (integers[i])
                 {
                     output.Write((byte)0x26);
-                    output.Write((byte)sizes[i]);
+                    output.Write((byte)4);
                 }
                 else
                 {
@@ -516,11 +494,11 @@ namespace SqlServerStandIn
                 for (int i = 0; i < row.Length; i++)
                 {
                     bool isNull = row[i] == null || row[i] == DBNull.Value;
-                    if (sizes[i] == 0 && isNull)
+                    if (!integers[i] && isNull)
                     {
                         output.Write((ushort)0xFFFF);
                     }
-                    else if (sizes[i] == 0)
+                    else if (!integers[i])
                     {
                         string text = row[i] is DateTime ? ((DateTime)row[i]).ToString("yyyy-MM-dd HH:mm:ss.fff") : Convert.ToString(row[i], System.Globalization.CultureInfo.InvariantCulture);
                         output.Write((ushort)(text.Length * 2));
@@ -528,11 +506,9 @@ namespace SqlServerStandIn
                     }
                     else
                     {
-                        output.Write((byte)(isNull ? 0 : sizes[i]));
-                        if (!isNull && sizes[i] == 4)
+                        output.Write((byte)(isNull ? 0 : 4));
+                        if (!isNull)
                             output.Write(Convert.ToInt32(row[i]));
-                        else if (!isNull)
-                            output.Write(Convert.ToInt64(row[i]));
                     }
                 }
             }
