@@ -133,8 +133,7 @@ namespace FenvoLio.Core
 
         public static void UpdateDatabase(List<AudioType> audioList)
         {
-            // Configuration is re-read on every call. This resets any folder overrides left by a
-            // previous list.
+            // Configuration is re-read on every call.
             LoadConfig();
 
             if( string.IsNullOrEmpty(MUSIC_FOLDER) || string.IsNullOrEmpty(JINGLES_FOLDER) || string.IsNullOrEmpty(SPOTS_FOLDER) || string.IsNullOrEmpty(RMS_FOLDER))
@@ -156,47 +155,55 @@ namespace FenvoLio.Core
                     // log entry.
                     foreach (var item in audioList)
                     {
+                        string pasta;
+                        int pastaId;
                         switch (item.TypeCode)
                         {
                             case "MUSIC":
                                 logger.Info("UpdateMusic");
+                                pasta = MUSIC_FOLDER;
+                                pastaId = MUSIC_FOLDER_ID;
                                 if(!string.IsNullOrEmpty(item.Pasta) && item.PastaId > 0)
                                 {
                                     // An item that carries its own folder overrides the configured
-                                    // one. The override stays in the static field for every later
-                                    // music item in this list, until the next call reloads the
-                                    // configuration.
-                                    MUSIC_FOLDER = item.Pasta;
-                                    MUSIC_FOLDER_ID = item.PastaId;
+                                    // one for that item alone.
+                                    pasta = item.Pasta;
+                                    pastaId = item.PastaId;
                                 }
-                                UpdateMusic(c, item, MUSIC_FOLDER,MUSIC_FOLDER_ID);
+                                UpdateMusic(c, item, pasta, pastaId);
                                 break;
                             case "SPOTS":
                                 logger.Info("UpdateSpot");
+                                pasta = SPOTS_FOLDER;
+                                pastaId = SPOTS_FOLDER_ID;
                                 if (!string.IsNullOrEmpty(item.Pasta) && item.PastaId > 0)
                                 {
-                                    SPOTS_FOLDER = item.Pasta;
-                                    SPOTS_FOLDER_ID = item.PastaId;
+                                    pasta = item.Pasta;
+                                    pastaId = item.PastaId;
                                 }
-                                UpdateSpot(c, item, SPOTS_FOLDER, SPOTS_FOLDER_ID);
+                                UpdateSpot(c, item, pasta, pastaId);
                                 break;
                             case "JINGLES":
+                                pasta = JINGLES_FOLDER;
+                                pastaId = JINGLES_FOLDER_ID;
                                 if (!string.IsNullOrEmpty(item.Pasta) && item.PastaId > 0)
                                 {
-                                    JINGLES_FOLDER = item.Pasta;
-                                    JINGLES_FOLDER_ID = item.PastaId;
+                                    pasta = item.Pasta;
+                                    pastaId = item.PastaId;
                                 }
                                 logger.Info("UpdateJingle");
-                                UpdateJingle(c, item, JINGLES_FOLDER, JINGLES_FOLDER_ID);
+                                UpdateJingle(c, item, pasta, pastaId);
                                 break;
                             case "RMS":
                                 logger.Info("UpdateRM");
+                                pasta = RMS_FOLDER;
+                                pastaId = RMS_FOLDER_ID;
                                 if (!string.IsNullOrEmpty(item.Pasta) && item.PastaId > 0)
                                 {
-                                    RMS_FOLDER = item.Pasta;
-                                    RMS_FOLDER_ID = item.PastaId;
+                                    pasta = item.Pasta;
+                                    pastaId = item.PastaId;
                                 }
-                                UpdateRM(c, item, RMS_FOLDER, RMS_FOLDER_ID);
+                                UpdateRM(c, item, pasta, pastaId);
                                 break;
                         }
                     }
@@ -278,11 +285,12 @@ namespace FenvoLio.Core
                     }
                 }
 
-                // Tracks are matched by title alone. A different artist's track with the same
-                // title is updated in place and moved to this artist.
-                command.CommandText = "SELECT ID FROM MUSICTRACKS WHERE TITLE =@title";
+                // Tracks are matched by artist and title, so a different artist's track with the
+                // same title stays as it is.
+                command.CommandText = "SELECT ID FROM MUSICTRACKS WHERE TITLE =@title AND ArtistID =@artistId";
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("@title", (object)musica.Title ?? string.Empty);
+                command.Parameters.AddWithValue("@artistId", artistId);
                 reader = command.ExecuteReader();
                 if (!reader.IsClosed)
                 {
@@ -334,8 +342,8 @@ namespace FenvoLio.Core
                         command.ExecuteNonQuery();
                     }
 
-                    // This "Artist - Title.ext" form is what UpdateAudio later splits on '-' to
-                    // recover the title.
+                    // This "Artist - Title.ext" form is what UpdateAudio later splits at the first
+                    // " - " to recover the artist and title.
                     var destination = musica.Artist + " - " + musica.Title + extension;
 
                     // An existing file is never overwritten, so the database row can point to an
@@ -419,11 +427,12 @@ namespace FenvoLio.Core
                     }
                 }
 
-                // Spots are matched by name (Title), so two files with the same title share one
-                // row.
-                command.CommandText = "SELECT ID FROM SPOTS WHERE NAME =@name";
+                // Spots are matched by customer and name (Title), so a different customer's spot
+                // with the same name stays as it is.
+                command.CommandText = "SELECT ID FROM SPOTS WHERE NAME =@name AND CustomerID =@customerId";
                 command.Parameters.Clear();
                 command.Parameters.AddWithValue("@name", (object)spot.Title ?? string.Empty);
+                command.Parameters.AddWithValue("@customerId", customerId);
                 reader = command.ExecuteReader();
                 if (!reader.IsClosed)
                 {
@@ -1151,21 +1160,22 @@ namespace FenvoLio.Core
                         }
                         else if (table.Equals("MusicTracks"))
                         {
-                            // Music rows have no file name, so the title is rebuilt from the
-                            // "Artist - Title.ext" name used on import. Names without '-' are not
-                            // looked up.
-                            if (fileName.Contains("-"))
+                            // Music rows have no file name, so the artist and title are rebuilt
+                            // from the "Artist - Title.ext" name used on import. Names without
+                            // " - " are not looked up.
+                            if (Path.GetFileNameWithoutExtension(fileName).Contains(" - "))
                             {
                                 string extension = Path.GetExtension(audio.FileName);
-                                string[] nomes = fileName.Split('-');
-                                // For example, "Queen - Radio Ga Ga.mp3" gives "Radio Ga Ga". Only
-                                // the text between the first and second '-' is used, so a title
-                                // containing '-' is cut short.
-                                string title = nomes[1].Trim().Replace(extension, "");
-                                string sql = String.Format("SELECT ID FROM {0} WHERE Title=@title and FileType=@fileType", table);
+                                string[] nomes = Path.GetFileNameWithoutExtension(fileName).Split(new[] { " - " }, 2, StringSplitOptions.None);
+                                // For example, "Queen - Radio Ga Ga.mp3" gives "Queen" and "Radio
+                                // Ga Ga". The name is split at the first " - " only, so a '-' in
+                                // the artist or a " - " in the title is kept.
+                                string title = nomes[1].Trim();
+                                string sql = String.Format("SELECT ID FROM {0} WHERE Title=@title and FileType=@fileType and ArtistID IN (SELECT ID FROM Artists WHERE Name=@artist)", table);
                                 SqlCommand command = new SqlCommand(sql, c);
                                 command.Parameters.AddWithValue("@title", title);
                                 command.Parameters.AddWithValue("@fileType", extension);
+                                command.Parameters.AddWithValue("@artist", nomes[0].Trim());
                                 SqlDataReader reader = command.ExecuteReader();
                                 if (!reader.IsClosed)
                                 {

@@ -55,20 +55,21 @@ namespace FenvoLio.Core.Tests
         }
 
         [Fact]
-        public void UpdateDatabase_SameTitleAgain_UpdatesTheRowAndKeepsTheFile()
+        public void UpdateDatabase_SameTitleAgain_UpdatesTheRowOfThatArtistAndKeepsTheFile()
         {
             Persistence.UpdateDatabase(new List<AudioType> { Audio("M_Artista_Musica.wav"), Audio("S_Cliente_Spot.wav") });
             File.WriteAllText("audio/music/Artista - Musica.wav", "primeira");
-            AudioType music = Audio("M_Outro_Musica.wav"), spot = Audio("S_Cliente_Spot.wav");
+            AudioType music = Audio("M_Artista_Musica.wav"), spot = Audio("S_Cliente_Spot.wav");
             music.IdiomaId = 7;
             spot.TipoProdutoId = 5;
-            Persistence.UpdateDatabase(new List<AudioType> { music, spot });
+            Persistence.UpdateDatabase(new List<AudioType> { music, spot, Audio("M_Outro_Musica.wav"), Audio("S_Outro_Spot.wav") });
 
-            Assert.Equal(1L, Convert.ToInt64(Value("SELECT COUNT(*) FROM MUSICTRACKS")));
-            Assert.Equal(2L, Convert.ToInt64(Value("SELECT ArtistID FROM MUSICTRACKS")));
-            Assert.Equal(7L, Convert.ToInt64(Value("SELECT LanguageID FROM MUSICTRACKS")));
-            Assert.Equal("1|5", Value("SELECT COUNT(*) || '|' || MAX(TypeOfBusinessID) FROM SPOTS"));
+            Assert.Equal("1|7,2|1", Value("SELECT GROUP_CONCAT(ArtistID || '|' || LanguageID) FROM (SELECT * FROM MUSICTRACKS ORDER BY ID)"));
+            Assert.Equal("1|5,2|1", Value("SELECT GROUP_CONCAT(CustomerID || '|' || TypeOfBusinessID) FROM (SELECT * FROM SPOTS ORDER BY ID)"));
             Assert.Equal("primeira", File.ReadAllText("audio/music/Artista - Musica.wav"));
+
+            Persistence.UpdateAudio(new AudioType(10, 20, "/outro/lugar/Outro - Musica.wav"));
+            Assert.Equal("300,10", Value("SELECT GROUP_CONCAT(Start) FROM (SELECT * FROM MUSICTRACKS ORDER BY ID)"));
         }
 
         [Fact]

@@ -2,8 +2,9 @@
 // a loopback port that keeps one SQLite file per database in a data folder and hands the SQL on
 // to SQLite through Mono.Data.Sqlite. It speaks what Mono's System.Data.SqlClient sends:
 // PRELOGIN (no encryption), LOGIN7 (any SQL login; the login's database picks the file), SQL
-// batches, RPC sp_executesql with NVARCHAR parameters and transaction manager requests, and it
-// answers with COLMETADATA/ROW/DONE (INT for integers, NVARCHAR for the rest) and ERROR tokens.
+// batches, RPC sp_executesql with NVARCHAR and INT parameters and transaction manager requests,
+// and it answers with COLMETADATA/ROW/DONE (INT for integers, NVARCHAR for the rest) and ERROR
+// tokens.
 // It translates only the T-SQL this project sends that SQLite lacks, and answers sys.databases
 // from the data folder. Integrated-security logins get a sign-in stand-in: an NTLM challenge,
 // then the client's answer is taken without checking.
@@ -365,11 +366,17 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// An RPC parameter's TYPE_INFO and value: NVARCHAR or NCHAR.
+        /// An RPC parameter's TYPE_INFO and value: NVARCHAR, NCHAR or INTN.
         /// </summary>
         private static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
+            if (type == 0x26)
+            {
+                reader.ReadByte();
+                int size = reader.ReadByte();
+                return size == 0 ? (object)DBNull.Value : size == 8 ? reader.ReadInt64() : reader.ReadInt32();
+            }
             if (type != 0xE7 && type != 0xEF)
                 throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
             int maximum = reader.ReadUInt16();
