@@ -375,7 +375,7 @@ namespace SqlServerStandIn
             {
                 reader.ReadByte();
                 int size = reader.ReadByte();
-                return size == 0 ? (object)DBNull.Value : size == 8 ? reader.ReadInt64() : reader.ReadInt32();
+                return size == 0 ? (object)DBNull.Value : reader.ReadInt32();
             }
             if (type != 0xE7 && type != 0xEF)
                 throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
