@@ -66,7 +66,7 @@ namespace FenvoLio.Core
             {
                 iMinSilenceLength = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["ThresholdOut"]);
             }
-            var json = new AudioType(0, 0, file);
+            var audio = new AudioType(0, 0, file);
             try
             {
                 string fileName = Path.GetFileNameWithoutExtension(file);
@@ -80,36 +80,36 @@ namespace FenvoLio.Core
                 switch(folder)
                 {
                     case "M_":
-                        json.Type = "MÚSICA";
-                        json.TypeCode = "MUSIC";
-                        json.Artist = columns[1];
-                        json.Title = columns[2];
+                        audio.Type = "MÚSICA";
+                        audio.TypeCode = "MUSIC";
+                        audio.Artist = columns[1];
+                        audio.Title = columns[2];
                         break;
                     case "S_":
-                        json.Type = "SPOT";
-                        json.TypeCode = "SPOTS";
-                        json.Customer = columns[1];
+                        audio.Type = "SPOT";
+                        audio.TypeCode = "SPOTS";
+                        audio.Customer = columns[1];
                         // Titles from spot, jingle and station spot names are capped at 100
                         // characters; music titles are not.
-                        json.Title = GetName(columns[2], 100);
+                        audio.Title = GetName(columns[2], 100);
                         break;
                     case "J_":
-                        json.Type = "JINGLE";
-                        json.TypeCode = "JINGLES";
-                        json.JingleType = columns[1];
-                        json.Title = GetName(columns[2], 100);
+                        audio.Type = "JINGLE";
+                        audio.TypeCode = "JINGLES";
+                        audio.JingleType = columns[1];
+                        audio.Title = GetName(columns[2], 100);
                         break;
                     case "R_":
-                        json.Type = "RM";
-                        json.TypeCode = "RMS";
-                        json.RMType = columns[1];
-                        json.Title = GetName(columns[2], 100);
+                        audio.Type = "RM";
+                        audio.TypeCode = "RMS";
+                        audio.RMType = columns[1];
+                        audio.Title = GetName(columns[2], 100);
                         break;
                     default:
                         // Unrecognised prefixes leave TypeCode empty, so Artist later returns an
                         // empty string.
-                        json.Type = "desconhecido ou acionado pelo serviço.";
-                        json.TypeCode = "";
+                        audio.Type = "desconhecido ou acionado pelo serviço.";
+                        audio.TypeCode = "";
                         break;
                 }
                 int start = 0;
@@ -129,13 +129,13 @@ namespace FenvoLio.Core
                 // strings stay null.
                 if (result == 0)
                 {
-                    json.StartAsSec = start;
-                    json.MixAsSec = mix;
-                    json.DurationAsSec = duration;
+                    audio.StartAsSec = start;
+                    audio.MixAsSec = mix;
+                    audio.DurationAsSec = duration;
 
-                    json.Start = m_audioDjStudio.FromMsToFormattedTime(start, true, true);
-                    json.Mix = m_audioDjStudio.FromMsToFormattedTime(mix, true, true);
-                    json.Duration = m_audioDjStudio.FromMsToFormattedTime(duration, true, true);
+                    audio.Start = m_audioDjStudio.FromMsToFormattedTime(start, true, true);
+                    audio.Mix = m_audioDjStudio.FromMsToFormattedTime(mix, true, true);
+                    audio.Duration = m_audioDjStudio.FromMsToFormattedTime(duration, true, true);
                 }
             }
             catch(Exception e)
@@ -146,7 +146,7 @@ namespace FenvoLio.Core
                 throw;
             }
 
-            return json;
+            return audio;
         }
 
         /// <summary>

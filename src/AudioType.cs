@@ -103,12 +103,12 @@ namespace FenvoLio.Core
         public string Pasta { get; set; }
 
         /// <summary>
-        /// Duration always starts at zero; s and e set the start and mix values.
+        /// Duration always starts at zero.
         /// </summary>
-        public AudioType(int s, int e, string fileName)
+        public AudioType(int start, int mix, string fileName)
         {
-            _start = s;
-            _mix = e;
+            _start = start;
+            _mix = mix;
             _duration = 0;
             _fileName = fileName;
         }

@@ -748,7 +748,7 @@ namespace FenvoLio.Core
         /// listed in RadioStations that exists on the same server. The main connection's reader
         /// stays open while each station is handled on its own connection.
         /// </summary>
-        private static void UpdateOnAirDatabase(int audioId, string audioTableName, string audioFildName, SqlCommand command, DateTime dataInicio, DateTime dataFim)
+        private static void UpdateOnAirDatabase(int audioId, string audioTableName, string audioFieldName, SqlCommand command, DateTime dataInicio, DateTime dataFim)
         {
             // This runs on the caller's command, and therefore inside the caller's transaction.
             command.CommandText = string.Format("SELECT DB FROM RadioStations order by DB");
@@ -757,14 +757,14 @@ namespace FenvoLio.Core
             {
                 // The "OnAir" connection string is a format string whose {0} receives the station
                 // database name.
-                string _connectionStringFormat = ConfigurationManager.ConnectionStrings["OnAir"].ConnectionString;
+                string connectionStringFormat = ConfigurationManager.ConnectionStrings["OnAir"].ConnectionString;
                 while (reader.Read())
                 {
                     string databaseName = reader.GetString(0).Trim();
                     // A station whose database is missing, or that cannot be checked, is skipped.
                     if (CheckDatabaseExists(databaseName.Trim(), command.Connection.DataSource))
                     {
-                        string connectionString = String.Format(_connectionStringFormat, databaseName.Trim());
+                        string connectionString = String.Format(connectionStringFormat, databaseName.Trim());
                         try
                         {
                             logger.Info("Atualizando DB OnAir: '{0}'", databaseName.Trim());
@@ -776,7 +776,7 @@ namespace FenvoLio.Core
                                 {
                                     if (connection.State == ConnectionState.Open)
                                     {
-                                        string sql = String.Format("select count(*) total from {0} where {1} = {2}", audioTableName, audioFildName, audioId.ToString());
+                                        string sql = String.Format("select count(*) total from {0} where {1} = {2}", audioTableName, audioFieldName, audioId.ToString());
                                         SqlCommand command2 = new SqlCommand(sql, connection);
                                         SqlDataReader reader2 = command2.ExecuteReader();
                                         if (!reader2.IsClosed)
@@ -793,7 +793,7 @@ namespace FenvoLio.Core
                                                 // date part of dataInicio and dataFim is kept, for
                                                 // example 2024-03-01 for any time that day.
                                                 sql = string.Format("INSERT INTO {0} ({1},STARTINGDATE,ENDINGDATE) values ({2},'{3}','{4}')",
-                                                    audioTableName, audioFildName, audioId.ToString(),dataInicio.ToString("yyyy-MM-dd"), dataFim.ToString("yyyy-MM-dd"));
+                                                    audioTableName, audioFieldName, audioId.ToString(),dataInicio.ToString("yyyy-MM-dd"), dataFim.ToString("yyyy-MM-dd"));
                                                 command2.CommandText = sql;
                                                 command2.ExecuteNonQuery();
                                                 logger.Info("Audio com ID '{0}', atualizado com sucesso na tabela '{1}' do DB OnAir '{2}'.", audioId, audioTableName, databaseName.Trim());
@@ -835,8 +835,8 @@ namespace FenvoLio.Core
             {
                 using (SqlConnection connection = new SqlConnection(string.Format("server={0};Trusted_Connection=yes", DataSource)))
                 {
-                    string sqlCreateDBQuery = "SELECT database_id FROM sys.databases WHERE Name = @name";
-                    using (SqlCommand command = new SqlCommand(sqlCreateDBQuery, connection))
+                    string sql = "SELECT database_id FROM sys.databases WHERE Name = @name";
+                    using (SqlCommand command = new SqlCommand(sql, connection))
                     {
                         command.Parameters.AddWithValue("@name", (object)databaseName ?? string.Empty);
                         connection.Open();
