@@ -95,7 +95,7 @@ namespace FenvoLio.Core
                 System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(System.IO.Path.Combine(executingPathString, "FenvoLio.App.exe"));
                 if (config.AppSettings.Settings.AllKeys.Contains(key))
                 {
-                    return config.AppSettings.Settings[key].Value.ToString();
+                    return config.AppSettings.Settings[key].Value;
                 }
             }
             catch (Exception ex)
@@ -264,7 +264,7 @@ namespace FenvoLio.Core
                 var sql = "SELECT ID FROM ARTISTS WHERE NAME =@name";
                 command.CommandText = sql;
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)musica.Artist ?? string.Empty);
+                command.Parameters.AddWithValue("@name", musica.Artist ?? string.Empty);
                 reader = command.ExecuteReader();
                 int artistId = 0;
                 if (!reader.IsClosed)
@@ -289,7 +289,7 @@ namespace FenvoLio.Core
                 // same title stays as it is.
                 command.CommandText = "SELECT ID FROM MUSICTRACKS WHERE TITLE =@title AND ArtistID =@artistId";
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@title", (object)musica.Title ?? string.Empty);
+                command.Parameters.AddWithValue("@title", musica.Title ?? string.Empty);
                 command.Parameters.AddWithValue("@artistId", artistId);
                 reader = command.ExecuteReader();
                 if (!reader.IsClosed)
@@ -307,8 +307,8 @@ namespace FenvoLio.Core
                     // Parameters were cleared for the lookup, so @title is added again for the
                     // insert or update.
                     command.Parameters.Clear();
-                    command.Parameters.AddWithValue("@title", (object)musica.Title ?? string.Empty);
-                    command.Parameters.AddWithValue("@fileType", (object)extension ?? string.Empty);
+                    command.Parameters.AddWithValue("@title", musica.Title ?? string.Empty);
+                    command.Parameters.AddWithValue("@fileType", extension ?? string.Empty);
 
                     if (musicTrackId == 0)
                     {
@@ -409,7 +409,7 @@ namespace FenvoLio.Core
                 var sql = "SELECT ID FROM Customers WHERE NAME =@name";
                 command.CommandText = sql;
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)spot.Customer ?? string.Empty);
+                command.Parameters.AddWithValue("@name", spot.Customer ?? string.Empty);
                 reader = command.ExecuteReader();
                 int customerId = 0;
                 if (!reader.IsClosed)
@@ -431,7 +431,7 @@ namespace FenvoLio.Core
                 // with the same name stays as it is.
                 command.CommandText = "SELECT ID FROM SPOTS WHERE NAME =@name AND CustomerID =@customerId";
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)spot.Title ?? string.Empty);
+                command.Parameters.AddWithValue("@name", spot.Title ?? string.Empty);
                 command.Parameters.AddWithValue("@customerId", customerId);
                 reader = command.ExecuteReader();
                 if (!reader.IsClosed)
@@ -444,7 +444,6 @@ namespace FenvoLio.Core
 
                     reader.Close();
 
-                    string extension = Path.GetExtension(spot.FileName);
                     string newFileName = Path.GetFileName(spot.FileName);
                     // The stored and copied file name drops the first two characters of the source
                     // file name. For example, "01Promo.mp3" becomes "Promo.mp3". A name shorter
@@ -453,8 +452,8 @@ namespace FenvoLio.Core
 
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@fileName", newFileName);
-                    command.Parameters.AddWithValue("@name", (object)spot.Title ?? string.Empty);
-                    command.Parameters.AddWithValue("@url", (object)spot.Url ?? string.Empty);
+                    command.Parameters.AddWithValue("@name", spot.Title ?? string.Empty);
+                    command.Parameters.AddWithValue("@url", spot.Url ?? string.Empty);
 
                     if (spotId == 0)
                     {
@@ -547,7 +546,7 @@ namespace FenvoLio.Core
                 var sql = "SELECT ID FROM TypeOfJingle WHERE NAME =@name";
                 command.CommandText = sql;
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)jingle.JingleType ?? string.Empty);
+                command.Parameters.AddWithValue("@name", jingle.JingleType ?? string.Empty);
                 reader = command.ExecuteReader();
                 int jingleTypeId = 0;
                 if (!reader.IsClosed)
@@ -567,7 +566,7 @@ namespace FenvoLio.Core
 
                 command.CommandText = "SELECT ID FROM JINGLES WHERE NAME =@name";
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)jingle.Title ?? string.Empty);
+                command.Parameters.AddWithValue("@name", jingle.Title ?? string.Empty);
                 reader = command.ExecuteReader();
                 if (!reader.IsClosed)
                 {
@@ -579,13 +578,12 @@ namespace FenvoLio.Core
 
                     reader.Close();
 
-                    string extension = Path.GetExtension(jingle.FileName);
                     string newFileName = Path.GetFileName(jingle.FileName);
                     newFileName = newFileName.Substring(2, newFileName.Length - 2);
 
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@fileName", newFileName);
-                    command.Parameters.AddWithValue("@name", (object)jingle.Title ?? string.Empty);
+                    command.Parameters.AddWithValue("@name", jingle.Title ?? string.Empty);
 
                     if (jingleId == 0)
                     {
@@ -665,7 +663,7 @@ namespace FenvoLio.Core
                 var sql = "SELECT ID FROM TypeOfRM WHERE NAME =@name";
                 command.CommandText = sql;
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)rm.RMType ?? string.Empty);
+                command.Parameters.AddWithValue("@name", rm.RMType ?? string.Empty);
                 reader = command.ExecuteReader();
                 int rmTypeId = 0;
                 if (!reader.IsClosed)
@@ -685,7 +683,7 @@ namespace FenvoLio.Core
 
                 command.CommandText = "SELECT ID FROM RMs WHERE NAME =@name";
                 command.Parameters.Clear();
-                command.Parameters.AddWithValue("@name", (object)rm.Title ?? string.Empty);
+                command.Parameters.AddWithValue("@name", rm.Title ?? string.Empty);
                 reader = command.ExecuteReader();
                 if (!reader.IsClosed)
                 {
@@ -697,13 +695,12 @@ namespace FenvoLio.Core
 
                     reader.Close();
 
-                    string extension = Path.GetExtension(rm.FileName);
                     string newFileName = Path.GetFileName(rm.FileName);
                     newFileName = newFileName.Substring(2, newFileName.Length - 2);
 
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@fileName", newFileName);
-                    command.Parameters.AddWithValue("@name", (object)rm.Title ?? string.Empty);
+                    command.Parameters.AddWithValue("@name", rm.Title ?? string.Empty);
 
                     if (rmId == 0)
                     {
@@ -751,7 +748,7 @@ namespace FenvoLio.Core
         private static void UpdateOnAirDatabase(int audioId, string audioTableName, string audioFieldName, SqlCommand command, DateTime dataInicio, DateTime dataFim)
         {
             // This runs on the caller's command, and therefore inside the caller's transaction.
-            command.CommandText = string.Format("SELECT DB FROM RadioStations order by DB");
+            command.CommandText = "SELECT DB FROM RadioStations order by DB";
             SqlDataReader reader = command.ExecuteReader();
             if (!reader.IsClosed)
             {
@@ -776,7 +773,7 @@ namespace FenvoLio.Core
                                 {
                                     if (connection.State == ConnectionState.Open)
                                     {
-                                        string sql = String.Format("select count(*) total from {0} where {1} = {2}", audioTableName, audioFieldName, audioId.ToString());
+                                        string sql = String.Format("select count(*) total from {0} where {1} = {2}", audioTableName, audioFieldName, audioId);
                                         SqlCommand command2 = new SqlCommand(sql, connection);
                                         SqlDataReader reader2 = command2.ExecuteReader();
                                         if (!reader2.IsClosed)
@@ -793,7 +790,7 @@ namespace FenvoLio.Core
                                                 // date part of dataInicio and dataFim is kept, for
                                                 // example 2024-03-01 for any time that day.
                                                 sql = string.Format("INSERT INTO {0} ({1},STARTINGDATE,ENDINGDATE) values ({2},'{3}','{4}')",
-                                                    audioTableName, audioFieldName, audioId.ToString(),dataInicio.ToString("yyyy-MM-dd"), dataFim.ToString("yyyy-MM-dd"));
+                                                    audioTableName, audioFieldName, audioId,dataInicio.ToString("yyyy-MM-dd"), dataFim.ToString("yyyy-MM-dd"));
                                                 command2.CommandText = sql;
                                                 command2.ExecuteNonQuery();
                                                 logger.Info("Audio com ID '{0}', atualizado com sucesso na tabela '{1}' do DB OnAir '{2}'.", audioId, audioTableName, databaseName.Trim());
@@ -838,7 +835,7 @@ namespace FenvoLio.Core
                     string sql = "SELECT database_id FROM sys.databases WHERE Name = @name";
                     using (SqlCommand command = new SqlCommand(sql, connection))
                     {
-                        command.Parameters.AddWithValue("@name", (object)databaseName ?? string.Empty);
+                        command.Parameters.AddWithValue("@name", databaseName ?? string.Empty);
                         connection.Open();
                         object resultObj = command.ExecuteScalar();
                         Int32 databaseID = 0;
@@ -1103,7 +1100,7 @@ namespace FenvoLio.Core
                     {
                         if (table.Equals("VoiceInserts"))
                         {
-                            string sql = String.Format("SELECT DB FROM RadioStations order by DB");
+                            string sql = "SELECT DB FROM RadioStations order by DB";
                             SqlCommand command = new SqlCommand(sql, c);
                             SqlDataReader reader = command.ExecuteReader();
                             if (!reader.IsClosed)
@@ -1119,7 +1116,7 @@ namespace FenvoLio.Core
                                             connection.Open();
                                             string sql2 = String.Format("SELECT ID FROM {0} WHERE FILENAME=@fileName", table);
                                             SqlCommand command2 = new SqlCommand(sql2, connection);
-                                            command2.Parameters.AddWithValue("@fileName", (object)fileName ?? string.Empty);
+                                            command2.Parameters.AddWithValue("@fileName", fileName ?? string.Empty);
                                             SqlDataReader reader2 = command2.ExecuteReader();
                                             if (!reader2.IsClosed)
                                             {
@@ -1209,7 +1206,7 @@ namespace FenvoLio.Core
                             // For spots, jingles and RMs the stored FILENAME is the name without
                             // its first two characters, so the incoming file name must already be
                             // in that form to match.
-                            command.Parameters.AddWithValue("@fileName", (object)fileName ?? string.Empty);
+                            command.Parameters.AddWithValue("@fileName", fileName ?? string.Empty);
                             SqlDataReader reader = command.ExecuteReader();
                             if (!reader.IsClosed)
                             {
