@@ -81,13 +81,13 @@ namespace FenvoLio.Core
                 {
                     case "M_":
                         audio.Type = "MÚSICA";
-                        audio.TypeCode = "MUSIC";
+                        audio.TypeCode = AudioTypes.MUSIC;
                         audio.Artist = columns[1];
                         audio.Title = columns[2];
                         break;
                     case "S_":
                         audio.Type = "SPOT";
-                        audio.TypeCode = "SPOTS";
+                        audio.TypeCode = AudioTypes.SPOTS;
                         audio.Customer = columns[1];
                         // Titles from spot, jingle and station spot names are capped at 100
                         // characters; music titles are not.
@@ -95,13 +95,13 @@ namespace FenvoLio.Core
                         break;
                     case "J_":
                         audio.Type = "JINGLE";
-                        audio.TypeCode = "JINGLES";
+                        audio.TypeCode = AudioTypes.JINGLES;
                         audio.JingleType = columns[1];
                         audio.Title = GetName(columns[2], 100);
                         break;
                     case "R_":
                         audio.Type = "RM";
-                        audio.TypeCode = "RMS";
+                        audio.TypeCode = AudioTypes.RMS;
                         audio.RMType = columns[1];
                         audio.Title = GetName(columns[2], 100);
                         break;

@@ -43,16 +43,16 @@ namespace FenvoLio.Core
                 string artist = "";
                 switch (TypeCode)
                 {
-                    case "MUSIC":
+                    case AudioTypes.MUSIC:
                         artist = _artist;
                         break;
-                    case "SPOTS":
+                    case AudioTypes.SPOTS:
                         artist = Customer;
                         break;
-                    case "JINGLES":
+                    case AudioTypes.JINGLES:
                         artist = JingleType;
                         break;
-                    case "RMS":
+                    case AudioTypes.RMS:
                         artist = RMType;
                         break;
                 }

@@ -159,7 +159,7 @@ namespace FenvoLio.Core
                         int pastaId;
                         switch (item.TypeCode)
                         {
-                            case "MUSIC":
+                            case AudioTypes.MUSIC:
                                 logger.Info("UpdateMusic");
                                 pasta = MUSIC_FOLDER;
                                 pastaId = MUSIC_FOLDER_ID;
@@ -172,7 +172,7 @@ namespace FenvoLio.Core
                                 }
                                 UpdateMusic(c, item, pasta, pastaId);
                                 break;
-                            case "SPOTS":
+                            case AudioTypes.SPOTS:
                                 logger.Info("UpdateSpot");
                                 pasta = SPOTS_FOLDER;
                                 pastaId = SPOTS_FOLDER_ID;
@@ -183,7 +183,7 @@ namespace FenvoLio.Core
                                 }
                                 UpdateSpot(c, item, pasta, pastaId);
                                 break;
-                            case "JINGLES":
+                            case AudioTypes.JINGLES:
                                 pasta = JINGLES_FOLDER;
                                 pastaId = JINGLES_FOLDER_ID;
                                 if (!string.IsNullOrEmpty(item.Pasta) && item.PastaId > 0)
@@ -194,7 +194,7 @@ namespace FenvoLio.Core
                                 logger.Info("UpdateJingle");
                                 UpdateJingle(c, item, pasta, pastaId);
                                 break;
-                            case "RMS":
+                            case AudioTypes.RMS:
                                 logger.Info("UpdateRM");
                                 pasta = RMS_FOLDER;
                                 pastaId = RMS_FOLDER_ID;
