@@ -366,16 +366,15 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// An RPC parameter's TYPE_INFO and value: NVARCHAR, NCHAR or INTN.
+        /// An RPC parameter's TYPE_INFO and value: NVARCHAR, NCHAR or a 4-byte INTN (never null here).
         /// </summary>
         private static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
             if (type == 0x26)
             {
-                reader.ReadByte();
-                int size = reader.ReadByte();
-                return size == 0 ? (object)DBNull.Value : reader.ReadInt32();
+                reader.ReadBytes(2);
+                return reader.ReadInt32();
             }
             if (type != 0xE7 && type != 0xEF)
                 throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
